@@ -155,7 +155,9 @@ namespace ElneMex
                         {
                             try
                             {
-                                srv.Start();
+                                // The service may have finished starting during the wait above.
+                                if (srv.Status != ServiceControllerStatus.Running)
+                                    srv.Start();
                                 srv.WaitForStatus(ServiceControllerStatus.Running, ServiceStatusTimeout);
                                 LogMsg(logPath, $"info: successfully started service '{serviceName}'");
                             }
@@ -176,6 +178,10 @@ namespace ElneMex
             {
                 LogMsg(logPath, $"Warning: Service {serviceName} is not accessible or doesn't exist");
             }
+            finally
+            {
+                srv.Dispose();
+            }
         }
 
         internal static void UpdateRegistryVersion(string versionStr, string logPath)
@@ -184,11 +190,9 @@ namespace ElneMex
             {
                 // Needs write access to HKLM\SOFTWARE, which normally requires elevation. Failures
                 // are only logged, so the service actions still run.
-                var reg = Registry.LocalMachine
-                    .OpenSubKey("SOFTWARE", true)
-                    .CreateSubKey(regKeyCompany);
-                reg.SetValue(regValVersion, versionStr);
-                reg.Close();
+                using (var software = Registry.LocalMachine.OpenSubKey("SOFTWARE", true))
+                using (var reg = software.CreateSubKey(regKeyCompany))
+                    reg.SetValue(regValVersion, versionStr);
             }
             catch (Exception ex)
             {

@@ -2,6 +2,7 @@
 // when building off Windows, where there is none. The service table is the file services.txt in
 // the working directory, one Name=Status line per service (e.g. Spooler=Running), names matched
 // without regard to case.
+using System.ComponentModel;
 using System.IO;
 using System.Threading;
 
@@ -18,7 +19,7 @@ namespace System.ServiceProcess
         Paused
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private const string TableFile = "services.txt";
         private readonly string name;

@@ -124,14 +124,16 @@ namespace ElneMex.Tests
         }
 
         [Fact]
-        public void WaitsForAPendingServiceBeforeStoppingIt()
+        public void WaitsForAPendingServiceBeforeStoppingOrStartingIt()
         {
-            using (var process = Start("stop A", "A=StartPending\n"))
-            {
-                Assert.Contains("info: service 'A' is in 'StartPending', waiting", process.StandardOutput.ReadLine());
-                File.WriteAllText(Path.Combine(dir, "services.txt"), "A=Running\n");
-                Assert.Contains("info: successfully stopped service 'A'", process.StandardOutput.ReadToEnd());
-            }
+            // The service finishes starting during the wait, so the start has nothing left to do.
+            foreach (var (action, done) in new[] { ("stop", "stopped"), ("start", "started") })
+                using (var process = Start($"{action} A", "A=StartPending\n"))
+                {
+                    Assert.Contains("info: service 'A' is in 'StartPending', waiting", process.StandardOutput.ReadLine());
+                    File.WriteAllText(Path.Combine(dir, "services.txt"), "A=Running\n");
+                    Assert.Contains($"info: successfully {done} service 'A'", process.StandardOutput.ReadToEnd());
+                }
         }
 
         [Fact]
