@@ -170,7 +170,7 @@ namespace ElneMex
                     }
                     else
                     {
-                        LogMsg(logPath, $"info: Service {serviceName} is already {serviceControllerStatus.ToString()}");
+                        LogMsg(logPath, $"info: Service {serviceName} is already {serviceControllerStatus}");
                     }
                 }
             }
